@@ -782,6 +782,7 @@ namespace SellaVia.ImageMap
             foreach (var item in regionsToUpdate)
             {
                 var info = _regionsAndPoints[item];
+                info.Shapes.ForEach(shape => ((ShapeReference)shape.Tag).RegionId = item);
 
                 foreach (var fe in info.ListViewObjects)
                 {
@@ -883,9 +884,7 @@ namespace SellaVia.ImageMap
                 if (y + 5 < 0)
                     y = -5;
 
-                // Unlike the other three bounds, this check does not add 5, so the marker can go
-                // further down before it is clamped.
-                if (y > _image.Height)
+                if (y + 5 > _image.Height)
                     y = _image.Height - 5;
 
                 var oldImagePointPosition = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
