@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Windows;
-using System.Xml;
 
 namespace SellaVia.ImageMap
 {
@@ -21,13 +18,7 @@ namespace SellaVia.ImageMap
             if (string.IsNullOrEmpty(xml))
                 return result;
 
-            Areas areas;
-            using (var reader = XmlReader.Create(new StringReader(xml)))
-            {
-                areas = (Areas)new DataContractSerializer(typeof(Areas)).ReadObject(reader);
-            }
-
-            foreach (var area in areas)
+            foreach (var area in Properties.ImageMapHelper.DeserializeObject<Areas>(xml))
             {
                 var c = area.Coordinates;
                 var region = new ShapeAndPoints { Url = area.Url, AltText = area.AltText, Target = area.Target == "_blank" ? "New window" : "Same window" };
@@ -95,22 +86,13 @@ namespace SellaVia.ImageMap
         }
 
         /// <summary>
-        /// Written as the property writes it: DataContractSerializer XML of Areas, not indented and
-        /// without an XML declaration.
+        /// Written by the property's own serializer, so both sides share one XML contract.
         /// </summary>
         public static string GetAreaXml(Dictionary<int, ShapeAndPoints> regions)
         {
             var areas = new Areas();
             areas.AddRange(GetAreas(regions));
-
-            using (var stringWriter = new StringWriter())
-            {
-                using (var xmlWriter = XmlWriter.Create(stringWriter, new XmlWriterSettings { Indent = false, OmitXmlDeclaration = true }))
-                {
-                    new DataContractSerializer(typeof(Areas)).WriteObject(xmlWriter, areas);
-                }
-                return stringWriter.ToString();
-            }
+            return Properties.ImageMapHelper.SerializeObject(areas);
         }
 
         private static int Round(double value)
