@@ -47,6 +47,7 @@
             <input type="hidden" id="LeftText" value="<%= LanguageHelper.Translate("/sellaViaImageMap/left") %>" />
             <input type="hidden" id="TopText" value="<%= LanguageHelper.Translate("/sellaViaImageMap/top") %>" />
             <div id="urlPicker" style="display:none">
+                <p><%= LanguageHelper.Translate("/sellaViaImageMap/pickUrl") %></p>
                 <asp:PlaceHolder ID="UrlPickerPlaceHolder" runat="server" />
                 <input type="button" value="<%= LanguageHelper.Translate("/sellaViaImageMap/ok") %>" onclick="UrlPicked()" />
                 <input type="button" value="<%= LanguageHelper.Translate("/sellaViaImageMap/cancel") %>" onclick="$('#urlPicker').hide()" />
