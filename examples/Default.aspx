@@ -53,9 +53,9 @@
         _controls.ForEach(control => control.ApplyEditChanges());
         MapSettingsUI.UpdateSettings(MapSettings);
         SpotSettingsUI.UpdateSettings(SpotSettings);
-        foreach (var name in new[] { "ImageUrl", "ImageWidth", "ImageHeight", "ImageMap", "HotSpot" })
+        foreach (var control in _controls)
         {
-            Result.Controls.Add(new LiteralControl("<dt>" + name + "</dt><dd>" + HttpUtility.HtmlEncode(Stored[name].SaveData(Stored)) + "</dd>"));
+            Result.Controls.Add(new LiteralControl("<dt>" + control.ID + "</dt><dd>" + HttpUtility.HtmlEncode(control.PropertyData.SaveData(Stored)) + "</dd>"));
         }
         var view = (PropertyDataControl)Stored["ImageMap"].CreatePropertyControl();
         view.PropertyData = Stored["ImageMap"];
