@@ -557,6 +557,13 @@ namespace SellaVia.ImageMap
                 {
                     RemoveExistingShapesForRegion(key);
 
+                    foreach (var item in shapeAndPoints.ListViewObjects)
+                    {
+                        RegionsAndShapesCanvas.Children.Remove(item);
+                    }
+
+                    shapeAndPoints.ListViewObjects.Clear();
+
                     if (shapeAndPoints.ShapeType == ShapeType.Polygon)
                     {
                         DrawPolygon(key, shapeAndPoints);
@@ -838,6 +845,7 @@ namespace SellaVia.ImageMap
             foreach (var item in _regionsAndPoints[region].Shapes)
             {
                 canvas1.Children.Remove(item);
+                _shapes.Remove(item);
             }
 
             _regionsAndPoints[region].Shapes.Clear();

@@ -129,9 +129,9 @@ namespace SellaVia.ImageMap.Properties
 
             var result = string.Format("<input type=\"button\" class=\"epismallbutton\" value=\"...\" onclick=\"javascript:window.open('{0}?ImageUrl=' + escape(document.getElementById('{1}_ctl00').value) + '&Width=' + $($('#{2}Row').find('input')[0]).val() + '&Height=' + $($('#{3}Row').find('input')[0]).val() + '&XmlValueId={4}&id={5}&mode=hotspot&infoBoxId={6}', 'HotSpotEditor', 'menubar=no,resizable=yes,scrollbars=no,status=no,toolbar=no,location=no,height={7},width={8}');\" />",
                 "/Util/SellaVia.ImageMapEditor.aspx",
-                imageUrl.ClientID,
-                imageWidth.ID,
-                imageHeight.ID,
+                imageUrl == null ? ImageUrlPropertyName : imageUrl.ClientID,
+                imageWidth == null ? ImageWidthPropertyName : imageWidth.ID,
+                imageHeight == null ? ImageHeightPropertyName : imageHeight.ID,
                 _xmlValue.ClientID,
                 PageReference.StartPage.ID,
                 _infoTextBox.ClientID,

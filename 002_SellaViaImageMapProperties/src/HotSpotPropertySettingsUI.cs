@@ -22,7 +22,7 @@ namespace SellaVia.ImageMap.Properties
             if (required)
             {
                 validators.Add(new RequiredFieldValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate(key + "Required"), Text = "*", Display = ValidatorDisplay.Dynamic });
-                validators.Add(new RegularExpressionValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate(key + "Validation"), Text = "*", Display = ValidatorDisplay.Dynamic, ValidationExpression = "^[0-9]*$" });
+                validators.Add(new RegularExpressionValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate(key + "Validation"), Text = "*", Display = ValidatorDisplay.Dynamic, ValidationExpression = "^[0-9]{1,9}$" });
             }
             AddNewRow(label, textBox, false, validators);
             return textBox;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Web;
 
 namespace SellaVia.ImageMap.Properties
 {
@@ -56,10 +57,10 @@ namespace SellaVia.ImageMap.Properties
             var html = new StringBuilder();
             var mapName = Guid.NewGuid().ToString("N");
             html.AppendLine(string.Format("<img src=\"{0}\"{1}{2} alt=\"{3}\" title=\"{3}\" usemap=\"#{4}\"{5} />",
-                ImageUrl,
+                HttpUtility.HtmlEncode(ImageUrl),
                 ImageWidth == 0 ? string.Empty : " width=\"" + ImageWidth + "px\"",
                 ImageHeight == 0 ? string.Empty : " height=\"" + ImageHeight + "px\"",
-                ImageAltText,
+                HttpUtility.HtmlEncode(ImageAltText),
                 mapName,
                 string.IsNullOrEmpty(cssClass) ? string.Empty : string.Format(" class=\"{0}\"", cssClass)));
             html.AppendLine(string.Format("<map name=\"{0}\">", mapName));
@@ -92,11 +93,11 @@ namespace SellaVia.ImageMap.Properties
             var coords = area.Coordinates.Aggregate(string.Empty, (current, coordinate) => current + coordinate + ",").TrimEnd(',');
 
             html.AppendLine(string.Format("<area shape=\"{0}\" coords=\"{1}\" alt=\"{2}\" title=\"{2}\" href=\"{3}\"{4}>",
-                    area.ShapeType,
+                    HttpUtility.HtmlEncode(area.ShapeType),
                     coords,
-                    area.AltText,
-                    area.Url,
-                    string.IsNullOrEmpty(area.Target) ? string.Empty : string.Format(" target=\"{0}\"", area.Target)));
+                    HttpUtility.HtmlEncode(area.AltText),
+                    HttpUtility.HtmlEncode(area.Url),
+                    string.IsNullOrEmpty(area.Target) ? string.Empty : string.Format(" target=\"{0}\"", HttpUtility.HtmlEncode(area.Target))));
         }
 
         public override string ToString()

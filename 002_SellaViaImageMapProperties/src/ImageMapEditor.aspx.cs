@@ -36,9 +36,9 @@ namespace SellaVia.ImageMap.Properties
             get
             {
                 var result = GetQueryStringValue("ImageUrl");
-                if (!string.IsNullOrEmpty(result) && !result.StartsWith("http://"))
+                if (!string.IsNullOrEmpty(result) && !result.StartsWith("http://") && !result.StartsWith("https://"))
                 {
-                    var url = "http://" + Request.Url.Host;
+                    var url = Request.Url.Scheme + "://" + Request.Url.Host;
                     if (Request.Url.Port != 80 && Request.Url.Port != 443)
                     {
                         url = url + ":" + Request.Url.Port;
@@ -53,6 +53,20 @@ namespace SellaVia.ImageMap.Properties
             }
         }
         
+        // The server downloads the image only from this site, never from a host that the query string names.
+        private string SiteImageUrl
+        {
+            get
+            {
+                var uri = new Uri(ImageUrl);
+                if (uri.Host != Request.Url.Host || uri.Port != Request.Url.Port)
+                {
+                    throw new WebException("The image is not on this site.");
+                }
+                return ImageUrl;
+            }
+        }
+
         protected string Width
         {
             get { return string.IsNullOrEmpty(_width) ? GetQueryStringValue("Width") : _width; }
@@ -109,16 +123,18 @@ namespace SellaVia.ImageMap.Properties
                 {
                     using (var webClient = new WebClient())
                     {
-                        using (var stream = webClient.OpenRead(ImageUrl))
+                        using (var stream = webClient.OpenRead(SiteImageUrl))
                         {
-                            var image = System.Drawing.Image.FromStream(stream);
-                            if (Width.Length == 0)
+                            using (var image = System.Drawing.Image.FromStream(stream))
                             {
-                                Width = image.Width.ToString();
-                            }
-                            if (Height.Length == 0)
-                            {
-                                Height = image.Height.ToString();
+                                if (Width.Length == 0)
+                                {
+                                    Width = image.Width.ToString();
+                                }
+                                if (Height.Length == 0)
+                                {
+                                    Height = image.Height.ToString();
+                                }
                             }
                         }
                     }
@@ -136,7 +152,7 @@ namespace SellaVia.ImageMap.Properties
                 {
                     using (var webClient = new WebClient())
                     {
-                        webClient.DownloadData(ImageUrl);
+                        webClient.DownloadData(SiteImageUrl);
                     }
 
                     _propertyDataCollection.Add("LinkUrl", new PropertyUrl());

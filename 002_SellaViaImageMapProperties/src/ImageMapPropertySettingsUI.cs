@@ -55,14 +55,14 @@ namespace SellaVia.ImageMap.Properties
             _popupHeight = new TextBox { ID = controlName };
             var label = new Label { Text = LanguageHelper.Translate("/sellaViaImageMap/popupHeight"), AssociatedControlID = controlName };
             var requiredValidator = new RequiredFieldValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate("/sellaViaImageMap/popupHeightRequired"), Text = "*", Display = ValidatorDisplay.Dynamic };
-            var validator = new RegularExpressionValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate("/sellaViaImageMap/popupHeightValidation"), Text = "*", Display = ValidatorDisplay.Dynamic, ValidationExpression = "^[0-9]*$" };
+            var validator = new RegularExpressionValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate("/sellaViaImageMap/popupHeightValidation"), Text = "*", Display = ValidatorDisplay.Dynamic, ValidationExpression = "^[0-9]{1,9}$" };
             AddNewRow(label, _popupHeight, false, new List<Control> { requiredValidator, validator });
 
             controlName = "PopupWidth";
             _popupWidth = new TextBox { ID = controlName  };
             label = new Label { Text = LanguageHelper.Translate("/sellaViaImageMap/popupWidth"), AssociatedControlID = controlName };
             requiredValidator = new RequiredFieldValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate("/sellaViaImageMap/popupWidthRequired"), Text = "*", Display = ValidatorDisplay.Dynamic };
-            validator = new RegularExpressionValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate("/sellaViaImageMap/popupWidthValidation"), Text = "*", Display = ValidatorDisplay.Dynamic, ValidationExpression = "^[0-9]*$" };
+            validator = new RegularExpressionValidator { ControlToValidate = controlName, ErrorMessage = LanguageHelper.Translate("/sellaViaImageMap/popupWidthValidation"), Text = "*", Display = ValidatorDisplay.Dynamic, ValidationExpression = "^[0-9]{1,9}$" };
             AddNewRow(label, _popupWidth, false, new List<Control> { requiredValidator, validator });
 
             Controls.Add(new Literal { Text = "</div></fieldset>" });

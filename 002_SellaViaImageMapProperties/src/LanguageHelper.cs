@@ -26,8 +26,9 @@ namespace SellaVia.ImageMap.Properties
                         langXml = reader.ReadToEnd();
                     }
                 }
-                _document = new XmlDocument();
-                _document.LoadXml(langXml);
+                var document = new XmlDocument();
+                document.LoadXml(langXml);
+                _document = document;
             }
             if (!xpath.StartsWith("/"))
             {

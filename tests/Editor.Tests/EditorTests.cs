@@ -175,6 +175,8 @@ namespace Editor.Tests
             UserInput.Click(Row<Button>(1, "Select"));
             Assert.Equal(new[] { 1 }, HighlightedRows);
             Assert.Equal(0.7, Marker(45, 15).Opacity);
+            UserInput.Click(Row<Button>(1, "Select"));
+            Assert.Equal(10, Find<Canvas>("RegionsAndShapesCanvas").Children.OfType<TextBox>().Count());
         }
 
         [Fact]

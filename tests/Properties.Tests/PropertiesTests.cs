@@ -95,6 +95,10 @@ namespace SellaVia.ImageMap.Properties.Tests
             Assert.Contains("<area shape=\"rect\" coords=\"1,2,30,40\" alt=\"\" title=\"\" href=\"/p1\">", html);
             var name = Regex.Match(html, "usemap=\"#(\\w+)\"").Groups[1].Value;
             Assert.Contains("<map name=\"" + name + "\">", html);
+
+            var quoted = new ImageMap { ImageUrl = "/a.png", ImageAltText = "Room \"A\"", Areas = { new Area { ShapeType = "rect", Url = "/p?a=1&b=2", AltText = "<b>", Target = "_blank" } } }.GetHtml();
+            Assert.Contains("alt=\"Room &quot;A&quot;\"", quoted);
+            Assert.Contains("alt=\"&lt;b&gt;\" title=\"&lt;b&gt;\" href=\"/p?a=1&amp;b=2\" target=\"_blank\">", quoted);
         }
 
         [Fact]
@@ -145,6 +149,9 @@ namespace SellaVia.ImageMap.Properties.Tests
             controls[3].ApplyEditChanges();
             var saved = ImageMapHelper.DeserializeObject<HotSpot>((string)properties["Spot"].SaveData(properties));
             Assert.Equal(new[] { 12, 34 }, new[] { saved.Left, saved.Top });
+
+            // A page type without the image properties still shows the edit view.
+            Assert.Contains("Left: 0px", Render(Setup(NewPage(), new HotSpotProperty { Name = "Alone" }, RenderType.Edit)));
         }
 
         [Fact]

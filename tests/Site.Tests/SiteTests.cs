@@ -80,6 +80,12 @@ namespace Site.Tests
             Assert.Contains("id=\"UrlPicker_ctl00\"", html);
             Assert.Contains("<input type=\"hidden\" id=\"LeftText\" value=\"Left\" />", html);
             Assert.DoesNotContain("could not be loaded", html);
+
+            // The page downloads images only from its own site, not from another server that the query names.
+            using (var other = new Site())
+            {
+                Assert.Contains("could not be loaded", _site.GetText("/Util/SellaVia.ImageMapEditor.aspx?ImageUrl=" + Uri.EscapeDataString(other.Url + "/sample.png") + "&XmlValueId=f"));
+            }
         }
 
         [Theory]
