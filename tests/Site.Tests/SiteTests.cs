@@ -64,9 +64,9 @@ namespace Site.Tests
         [Fact]
         public void Job07_ServeEditorFiles()
         {
-            Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(Site.Root, "001_SellaViaImageMap/bin/Debug/net48/SellaVia.ImageMap.xap")), _site.Get("/Util/SellaVia.ImageMap.xap"));
+            Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(Site.Root, "SellaVia.ImageMap/bin/Debug/net48/SellaVia.ImageMap.xap")), _site.Get("/Util/SellaVia.ImageMap.xap"));
             Assert.Equal(File("stubs/Silverlight/Silverlight.js"), _site.GetText("/Util/SellaVia.Silverlight.js"));
-            Assert.Equal(File("002_SellaViaImageMapProperties/obj/npm/node_modules/jquery/jquery.min.js"), _site.GetText("/Util/SellaVia.jquery-1.4.4.min.js"));
+            Assert.Equal(File("SellaVia.ImageMap.Properties/obj/npm/node_modules/jquery/jquery.min.js"), _site.GetText("/Util/SellaVia.jquery-1.4.4.min.js"));
             Assert.Contains("silverlightControl", _site.GetText("/Util/SellaVia.ImageMapEditor.aspx?ImageUrl=/sample.png&XmlValueId=f"));
         }
 
