@@ -97,7 +97,7 @@ namespace Editor.Tests
         private int RowCount => Find<Canvas>("RegionsAndShapesCanvas").Children.OfType<Button>().Where(b => b.Name.StartsWith("Delete_")).Select(Canvas.GetTop).Distinct().Count();
 
         [Fact]
-        public void Job09_Start()
+        public void Start_ShowsTheOpenersRegions()
         {
             Start(Areas("rect 10,20,60,50 http://a/?x=1,y=2 Door _self", "poly 5,5,40,5,20,30 http://b Roof _blank"));
 
@@ -112,7 +112,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job10_DrawPolygon()
+        public void DrawPolygon()
         {
             Start("");
             Press("CreateShapeButton");
@@ -130,7 +130,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job11_DrawCircle()
+        public void DrawCircle()
         {
             Start("");
             Press("EllipseButton");
@@ -141,7 +141,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job12_DrawRectangle()
+        public void DrawRectangle()
         {
             Start("");
             Press("RectangleButton");
@@ -152,7 +152,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job13_EditRow()
+        public void EditRow()
         {
             Start(Areas("rect 10,20,60,50 http://a Door _self"));
             UserInput.Type(Row<TextBox>(0, "Url"), "http://b/?q=1&r=2");
@@ -163,7 +163,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job14_SelectRegion()
+        public void SelectRegion()
         {
             Start(Areas(Enumerable.Range(0, 5).Select(i => "rect " + i * 30 + ",0," + (i * 30 + 20) + ",20 http://" + i + " A _self").ToArray()));
             UserInput.LeftClick(Shape<Rectangle>(120), 5, 5);
@@ -180,7 +180,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job15_DeleteRegion()
+        public void DeleteRegion()
         {
             Start(Areas("rect 0,0,20,20 http://0 A _self", "rect 30,0,50,20 http://1 B _self", "rect 60,0,80,20 http://2 C _self"));
             UserInput.Click(Row<Button>(0, "Delete"));
@@ -194,7 +194,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job16_MoveAndResize()
+        public void MoveAndResize()
         {
             Start(Areas("rect 10,10,50,40 http://a A _self"));
             Drag(Shape<Rectangle>(10), 5, 5, 35, 25);
@@ -204,7 +204,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job17_PickLink()
+        public void PickLink()
         {
             Start(Areas("rect 10,20,60,50 http://a A _self"));
             UserInput.Click(Row<Button>(0, "UrlPicker"));
@@ -219,7 +219,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job18_Preview()
+        public void Preview()
         {
             Start("");
             Press("RedrawButton");
@@ -239,7 +239,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job19_Save()
+        public void Save()
         {
             Start("");
             Press("RectangleButton");
@@ -254,7 +254,7 @@ namespace Editor.Tests
         }
 
         [Fact]
-        public void Job20_HotSpot()
+        public void HotSpot()
         {
             Start("110|60", true);
 

@@ -62,7 +62,7 @@ namespace Site.Tests
         private static string InitParams(string html) { return Tags(html, "param").Single(p => p["name"] == "initParams")["value"]; }
 
         [Fact]
-        public void Job07_ServeEditorFiles()
+        public void ServeEditorFiles()
         {
             Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(Site.Root, "SellaVia.ImageMap/bin/Debug/net48/SellaVia.ImageMap.xap")), _site.Get("/Util/SellaVia.ImageMap.xap"));
             Assert.Equal(File("stubs/Silverlight/Silverlight.js"), _site.GetText("/Util/SellaVia.Silverlight.js"));
@@ -71,7 +71,7 @@ namespace Site.Tests
         }
 
         [Fact]
-        public void Job08_OpenEditorPage()
+        public void OpenEditorPage()
         {
             var html = _site.GetText("/Util/SellaVia.ImageMapEditor.aspx?ImageUrl=/sample.png&alt=Plan&DefaultLinkUrl=" + Uri.EscapeDataString("/a?b=1,c=2") + "&XmlValueId=f&infoBoxId=i&mode=hotspot");
 
