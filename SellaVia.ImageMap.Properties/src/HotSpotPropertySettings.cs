@@ -10,8 +10,8 @@ namespace SellaVia.ImageMap.Properties
     {
         public HotSpotPropertySettings()
         {
-            PopupHeight = 600;
-            PopupWidth = 745;
+            PopupHeight = HotSpotPropertyControl.DEFAULT_POPUP_HEIGHT;
+            PopupWidth = HotSpotPropertyControl.DEFAULT_POPUP_WIDTH;
         }
         
         IPropertySettings IPropertySettings.Copy()

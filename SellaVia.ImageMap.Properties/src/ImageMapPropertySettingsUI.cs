@@ -80,8 +80,8 @@ namespace SellaVia.ImageMap.Properties
                 return;
             }
 
-            _popupHeight.Text = (settings.PopupHeight ?? 600).ToString();
-            _popupWidth.Text = (settings.PopupWidth ?? 745).ToString();
+            _popupHeight.Text = (settings.PopupHeight ?? HotSpotPropertyControl.DEFAULT_POPUP_HEIGHT).ToString();
+            _popupWidth.Text = (settings.PopupWidth ?? HotSpotPropertyControl.DEFAULT_POPUP_WIDTH).ToString();
         }
 
         public override void UpdateSettings(IPropertySettings propertySettings)
