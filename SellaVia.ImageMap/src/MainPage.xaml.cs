@@ -86,7 +86,7 @@ namespace SellaVia.ImageMap
             _image.Height = App.ImageHeight;
             _image.Width = App.ImageWidth;
 
-            canvas1.MouseMove += canva1_MouseMove;
+            canvas1.MouseMove += canvas1_MouseMove;
             canvas1.MouseLeave += canvas1_MouseLeave;
 
             _image.SetValue(Canvas.ZIndexProperty, _zIndex);
@@ -96,7 +96,6 @@ namespace SellaVia.ImageMap
             _image.SetValue(Canvas.TopProperty, 0.0);
             canvas1.Children.Add(_image);
 
-            int canvasHeight = App.ImageHeight;
             int canvasWidth = App.ImageWidth;
             if (canvasWidth < 750)
                 canvasWidth = 750;
@@ -477,35 +476,35 @@ namespace SellaVia.ImageMap
             // added only on the first call.
             if (_headingsAdded == false)
             {
-                var label0 = new Label();
-                label0.Content = "Region";
-                RegionsAndShapesCanvas.Children.Add(label0);
-                label0.SetValue(Canvas.TopProperty, 0.0);
-                label0.SetValue(Canvas.LeftProperty, 0.0);
+                var regionHeading = new Label();
+                regionHeading.Content = "Region";
+                RegionsAndShapesCanvas.Children.Add(regionHeading);
+                regionHeading.SetValue(Canvas.TopProperty, 0.0);
+                regionHeading.SetValue(Canvas.LeftProperty, 0.0);
 
-                var label1 = new Label();
-                label1.Content = "Shape";
-                RegionsAndShapesCanvas.Children.Add(label1);
-                label1.SetValue(Canvas.TopProperty, 0.0);
-                label1.SetValue(Canvas.LeftProperty, 50.0);
+                var shapeHeading = new Label();
+                shapeHeading.Content = "Shape";
+                RegionsAndShapesCanvas.Children.Add(shapeHeading);
+                shapeHeading.SetValue(Canvas.TopProperty, 0.0);
+                shapeHeading.SetValue(Canvas.LeftProperty, 50.0);
 
-                var label2 = new Label();
-                label2.Content = "Url";
-                RegionsAndShapesCanvas.Children.Add(label2);
-                label2.SetValue(Canvas.TopProperty, 0.0);
-                label2.SetValue(Canvas.LeftProperty, 110.0);
+                var urlHeading = new Label();
+                urlHeading.Content = "Url";
+                RegionsAndShapesCanvas.Children.Add(urlHeading);
+                urlHeading.SetValue(Canvas.TopProperty, 0.0);
+                urlHeading.SetValue(Canvas.LeftProperty, 110.0);
 
-                var label3 = new Label();
-                label3.Content = "Alt text";
-                RegionsAndShapesCanvas.Children.Add(label3);
-                label3.SetValue(Canvas.TopProperty, 0.0);
-                label3.SetValue(Canvas.LeftProperty, 285.0);
+                var altTextHeading = new Label();
+                altTextHeading.Content = "Alt text";
+                RegionsAndShapesCanvas.Children.Add(altTextHeading);
+                altTextHeading.SetValue(Canvas.TopProperty, 0.0);
+                altTextHeading.SetValue(Canvas.LeftProperty, 285.0);
 
-                var label4 = new Label();
-                label4.Content = "Target";
-                RegionsAndShapesCanvas.Children.Add(label4);
-                label4.SetValue(Canvas.TopProperty, 0.0);
-                label4.SetValue(Canvas.LeftProperty, 450.0);
+                var targetHeading = new Label();
+                targetHeading.Content = "Target";
+                RegionsAndShapesCanvas.Children.Add(targetHeading);
+                targetHeading.SetValue(Canvas.TopProperty, 0.0);
+                targetHeading.SetValue(Canvas.LeftProperty, 450.0);
 
                 var shape = new Polyline();
                 shape.Points.Add(new Point(0, 20));
@@ -624,15 +623,15 @@ namespace SellaVia.ImageMap
 
                     _regionsAndPoints[key].ListViewObjects.Add(url);
 
-                    var select2 = new Button();
-                    select2.Name = "UrlPicker_" + Guid.NewGuid().ToString("N");
-                    select2.Tag = key;
-                    select2.Content = "...";
-                    select2.Click += PickUrl;
-                    RegionsAndShapesCanvas.Children.Add(select2);
-                    select2.SetValue(Canvas.TopProperty, plus + 3);
-                    select2.SetValue(Canvas.LeftProperty, 263.0);
-                    _regionsAndPoints[key].ListViewObjects.Add(select2);
+                    var urlPicker = new Button();
+                    urlPicker.Name = "UrlPicker_" + Guid.NewGuid().ToString("N");
+                    urlPicker.Tag = key;
+                    urlPicker.Content = "...";
+                    urlPicker.Click += PickUrl;
+                    RegionsAndShapesCanvas.Children.Add(urlPicker);
+                    urlPicker.SetValue(Canvas.TopProperty, plus + 3);
+                    urlPicker.SetValue(Canvas.LeftProperty, 263.0);
+                    _regionsAndPoints[key].ListViewObjects.Add(urlPicker);
 
                     var altText = new TextBox();
                     altText.Name = "Alt_" + Guid.NewGuid().ToString("N");
@@ -795,8 +794,7 @@ namespace SellaVia.ImageMap
                 {
                     if (fe is Shape)
                     {
-                        var shape = fe as Shape;
-                        Canvas.SetTop(shape, Canvas.GetTop(shape) - INCREMENT);
+                        Canvas.SetTop(fe, Canvas.GetTop(fe) - INCREMENT);
                     }
                     else if (fe is Control)
                     {
@@ -924,14 +922,14 @@ namespace SellaVia.ImageMap
             Canvas.SetLeft(_shapeBeingDragged, newX);
             Canvas.SetTop(_shapeBeingDragged, newY);
 
-            var newPosition2 = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
+            var movedPosition = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
 
             for (int i = 0; i < shapeReference.Ellipses.Count; i++)
             {
                 var ellipse = shapeReference.Ellipses[i];
                 var currentPoint = new Point(Canvas.GetLeft(ellipse), Canvas.GetTop(ellipse));
-                Canvas.SetLeft(ellipse, currentPoint.X + (newPosition2.X - oldPosition.X));
-                Canvas.SetTop(ellipse, currentPoint.Y + (newPosition2.Y - oldPosition.Y));
+                Canvas.SetLeft(ellipse, currentPoint.X + (movedPosition.X - oldPosition.X));
+                Canvas.SetTop(ellipse, currentPoint.Y + (movedPosition.Y - oldPosition.Y));
 
                 _regionsAndPoints[shapeReference.RegionId].Points[i] = new Point(Canvas.GetLeft(ellipse) + 5, Canvas.GetTop(ellipse) + 5);
             }
@@ -1005,14 +1003,14 @@ namespace SellaVia.ImageMap
                 Canvas.SetLeft(_shapeBeingDragged, x);
                 Canvas.SetTop(_shapeBeingDragged, y);
 
-                var newPosition1 = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
+                var markerPosition = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
 
                 var ellipse = shapeReference.Shape as Ellipse;
                 // Width and height run from the circle's top-left corner to the marker's centre.
                 // Example: a circle at 100 with the marker corner at 135 gives a width of 40.
                 // Values at or below zero become 2.
-                var width = (newPosition1.X - (Canvas.GetLeft(ellipse) - 5));
-                var height = (newPosition1.Y - (Canvas.GetTop(ellipse) - 5));
+                var width = (markerPosition.X - (Canvas.GetLeft(ellipse) - 5));
+                var height = (markerPosition.Y - (Canvas.GetTop(ellipse) - 5));
 
                 if (width <= 0)
                     width = 2;
@@ -1068,18 +1066,18 @@ namespace SellaVia.ImageMap
             if (newY < -1 - (App.HotSpot ? 10 : 0))
                 newY = App.HotSpot ? -10 : 0;
 
-            var ellipse2 = _shapeBeingDragged as Ellipse;
+            var draggedEllipse = _shapeBeingDragged as Ellipse;
 
-            if (newX + ellipse2.Width > _image.Width + 1 + (App.HotSpot ? 10 : 0))
-                newX = (_image.Width - ellipse2.Width + (App.HotSpot ? 10 : 0));
+            if (newX + draggedEllipse.Width > _image.Width + 1 + (App.HotSpot ? 10 : 0))
+                newX = (_image.Width - draggedEllipse.Width + (App.HotSpot ? 10 : 0));
 
-            if (newY + ellipse2.Height > _image.Height + 1 + (App.HotSpot ? 10 : 0))
-                newY = (_image.Height - ellipse2.Height + (App.HotSpot ? 10 : 0));
+            if (newY + draggedEllipse.Height > _image.Height + 1 + (App.HotSpot ? 10 : 0))
+                newY = (_image.Height - draggedEllipse.Height + (App.HotSpot ? 10 : 0));
 
             Canvas.SetLeft(_shapeBeingDragged, newX);
             Canvas.SetTop(_shapeBeingDragged, newY);
 
-            var newPosition2 = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
+            var movedPosition = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
 
             // The stored point is the clamped corner. The markers move by the distance the shape
             // actually moved.
@@ -1092,8 +1090,8 @@ namespace SellaVia.ImageMap
                 {
                     var ellipse = shapeReference.Ellipses[i];
                     var currentPoint = new Point(Canvas.GetLeft(ellipse), Canvas.GetTop(ellipse));
-                    Canvas.SetLeft(ellipse, currentPoint.X + (newPosition2.X - oldPosition.X));
-                    Canvas.SetTop(ellipse, currentPoint.Y + (newPosition2.Y - oldPosition.Y));
+                    Canvas.SetLeft(ellipse, currentPoint.X + (movedPosition.X - oldPosition.X));
+                    Canvas.SetTop(ellipse, currentPoint.Y + (movedPosition.Y - oldPosition.Y));
                 }
             }
         }
@@ -1111,11 +1109,11 @@ namespace SellaVia.ImageMap
                 Canvas.SetLeft(_shapeBeingDragged, x);
                 Canvas.SetTop(_shapeBeingDragged, y);
 
-                var newPosition1 = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
+                var markerPosition = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
 
                 var rectangle = shapeReference.Shape as Rectangle;
-                var width = (newPosition1.X - (Canvas.GetLeft(rectangle) - 5));
-                var height = (newPosition1.Y - (Canvas.GetTop(rectangle) - 5));
+                var width = (markerPosition.X - (Canvas.GetLeft(rectangle) - 5));
+                var height = (markerPosition.Y - (Canvas.GetTop(rectangle) - 5));
 
                 if (width <= 0)
                     width = 2;
@@ -1155,18 +1153,18 @@ namespace SellaVia.ImageMap
             if (newY < -1)
                 newY = 0;
 
-            var rectangle2 = _shapeBeingDragged as Rectangle;
+            var draggedRectangle = _shapeBeingDragged as Rectangle;
 
-            if (newX + rectangle2.Width > _image.Width + 1)
-                newX = (_image.Width - rectangle2.Width);
+            if (newX + draggedRectangle.Width > _image.Width + 1)
+                newX = (_image.Width - draggedRectangle.Width);
 
-            if (newY + rectangle2.Height > _image.Height + 1)
-                newY = (_image.Height - rectangle2.Height);
+            if (newY + draggedRectangle.Height > _image.Height + 1)
+                newY = (_image.Height - draggedRectangle.Height);
 
             Canvas.SetLeft(_shapeBeingDragged, newX);
             Canvas.SetTop(_shapeBeingDragged, newY);
 
-            var newPosition2 = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
+            var movedPosition = new Point(Canvas.GetLeft(_shapeBeingDragged), Canvas.GetTop(_shapeBeingDragged));
 
             _regionsAndPoints[shapeReference.RegionId].Points[0] = new Point(newX, newY);
 
@@ -1174,8 +1172,8 @@ namespace SellaVia.ImageMap
             {
                 var ellipse = shapeReference.Ellipses[i];
                 var currentPoint = new Point(Canvas.GetLeft(ellipse), Canvas.GetTop(ellipse));
-                Canvas.SetLeft(ellipse, currentPoint.X + (newPosition2.X - oldPosition.X));
-                Canvas.SetTop(ellipse, currentPoint.Y + (newPosition2.Y - oldPosition.Y));
+                Canvas.SetLeft(ellipse, currentPoint.X + (movedPosition.X - oldPosition.X));
+                Canvas.SetTop(ellipse, currentPoint.Y + (movedPosition.Y - oldPosition.Y));
             }
         }
 
@@ -1257,7 +1255,7 @@ namespace SellaVia.ImageMap
         {
         }
 
-        private void canva1_MouseMove(object sender, MouseEventArgs e)
+        private void canvas1_MouseMove(object sender, MouseEventArgs e)
         {
             if (_draggingShape)
                 DragShape(null, e);
