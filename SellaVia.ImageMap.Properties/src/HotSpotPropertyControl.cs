@@ -142,13 +142,13 @@ namespace SellaVia.ImageMap.Properties
 
         public override void ApplyEditChanges()
         {
-            var obj = this.GetEntityData();
+            var hotSpot = this.GetEntityData();
 
             var xmlPair = _xmlValue.Value.Trim().Split(new[] {'|'}, StringSplitOptions.RemoveEmptyEntries);
-            obj.Left = int.Parse(xmlPair[0]);
-            obj.Top = int.Parse(xmlPair[1]);
+            hotSpot.Left = int.Parse(xmlPair[0]);
+            hotSpot.Top = int.Parse(xmlPair[1]);
 
-            var xml = ImageMapHelper.SerializeObject(obj);
+            var xml = ImageMapHelper.SerializeObject(hotSpot);
 
             SetValue(xml);
         }
