@@ -582,7 +582,7 @@ namespace SellaVia.ImageMap
                         rect.Tag = "Highlighter";
                         rect.Fill = new SolidColorBrush(Colors.LightGray);
                         rect.Width = 1000;
-                        rect.Height = 30;
+                        rect.Height = INCREMENT;
                         RegionsAndShapesCanvas.Children.Add(rect);
                         rect.SetValue(Canvas.TopProperty, plus);
                         _regionsAndPoints[key].ListViewObjects.Add(rect);
